@@ -1,0 +1,10 @@
+namespace DBCommon
+{
+    class A3DbConnect
+    {
+        public A3DbConnect()
+	{
+            
+	}
+    }
+}
