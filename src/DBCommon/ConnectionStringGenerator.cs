@@ -320,7 +320,7 @@ namespace DbCommon
             drow["PWD"] = EncryptPassword(txtPWD.Text);
             dtConnectionString.Rows.Add(drow);
             ds.AcceptChanges();
-            ds.WriteXml("DBConnection.config");
+            ds.WriteXml("DbConnection.config");
             ds.Dispose();
             this.Close();
         }
