@@ -75,6 +75,7 @@ namespace DbCommon
             {
                 ConnectionStringGenerater cs = new ConnectionStringGenerater();
                 cs.ShowDialog();
+                sqlConnectionString = GenerateConnectionString();
             }
         }
         public clsDbCommon()
