@@ -152,7 +152,7 @@ class Session
     readonly string pgServer;
     NpgsqlConnection db;
     NpgsqlTransaction tx;
-    int packetSize = 4096;
+    const int PacketSize = 4096;
 
     public Session(TcpClient client, string pgServer)
     {
@@ -222,7 +222,7 @@ class Session
         write(new BinaryWriter(body, Encoding.Unicode));
         var data = body.ToArray();
         byte id = 1;
-        int room = packetSize - 8, offset = 0;
+        int room = PacketSize - 8, offset = 0;
         do
         {
             int n = Math.Min(room, data.Length - offset);
@@ -306,11 +306,10 @@ class Session
         Send(w =>
         {
             EnvChange(w, 7, new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }, Array.Empty<byte>());
-            Token(w, 0xE3, t => { t.Write((byte)4); BVarChar(t, "4096"); BVarChar(t, "4096"); });
+            Token(w, 0xE3, t => { t.Write((byte)4); BVarChar(t, PacketSize.ToString()); BVarChar(t, PacketSize.ToString()); });
             Token(w, 0xAD, t => { t.Write((byte)1); t.Write(new byte[] { 0x74, 0, 0, 0x04 }); BVarChar(t, "SqlServerStandIn"); t.Write(new byte[] { 15, 0, 0x07, 0xD0 }); });
             Done(w, 0, 0, 0);
         });
-        packetSize = 4096;
         return true;
     }
 
