@@ -216,7 +216,7 @@ class Session
         return buffer;
     }
 
-    void Send(Action<BinaryWriter> write, byte type = 0x04)
+    void Send(Action<BinaryWriter> write)
     {
         var body = new MemoryStream();
         write(new BinaryWriter(body, Encoding.Unicode));
@@ -227,7 +227,7 @@ class Session
         {
             int n = Math.Min(room, data.Length - offset);
             bool last = offset + n == data.Length;
-            stream.Write(new byte[] { type, (byte)(last ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 0, id++, 0 });
+            stream.Write(new byte[] { 0x04, (byte)(last ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 0, id++, 0 });
             stream.Write(data, offset, n);
             offset += n;
         } while (offset < data.Length);
@@ -377,7 +377,7 @@ select id, case xtype when 'V' then 'CREATE VIEW ' || name || E' AS\n' || pg_get
                     {
                         w.Write((byte)0xD1);
                         for (int i = 0; i < types.Length; i++)
-                            types[i].WriteValue(w, reader.IsDBNull(i) ? null : types[i].Type == 0xE7 ? reader.GetValue(i).ToString() : reader.GetValue(i));
+                            types[i].WriteValue(w, reader.IsDBNull(i) ? null : reader.GetValue(i));
                     }
                     Done(w, DoneMore | DoneCount, 0xC1, rows);
                 } while (reader.NextResult());
