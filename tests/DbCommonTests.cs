@@ -27,7 +27,8 @@ insert into systemcolumns (ID, objectID, columnName, groupTag, orderNO, datatype
  (12, 1, 'id', 1, 1, 'N', 10, 0, 1, 1, '', '', '', '', '', '', '编号', '基本'),
  (13, 1, 'qty', 1, 3, 'N', 10, 0, 9, 1, '', '', '', '', '', '', '数量', '基本'),
  (14, 1, 'price', 1, 4, 'N', 10, 0, 1, 0, '', '', '', '', '', '', '单价', '基本'),
- (20, 2, 'id', 1, 1, 'N', 10, 0, 1, 1, '', '', '', '', '', '', '编号', '基本');");
+ (20, 2, 'id', 1, 1, 'N', 10, 0, 1, 1, '', '', '', '', '', '', '编号', '基本');
+update systemcolumns set canBeNull = true, settled = false where ID = 11;");
         Db.WriteConfig(Db.Server, "backend_dbcommon", Db.User, Db.Password);
         return new object();
     }
@@ -67,6 +68,8 @@ insert into systemcolumns (ID, objectID, columnName, groupTag, orderNO, datatype
         Assert.Equal(new[] { "id", "custid", "amount" }, System.Array.ConvertAll(obj.Columns, c => c.columnName));
         Assert.Equal("客户", obj.Columns[1].Name);
         Assert.Equal(CustomDataType.String, obj.Columns[1].dataType);
+        Assert.True(obj.Columns[1].canBeNull);
+        Assert.False(obj.Columns[1].settled);
     }
 
     [Fact]

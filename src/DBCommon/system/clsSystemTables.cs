@@ -103,12 +103,12 @@ namespace DbCommon
 					}
 					column.length=Convert.ToInt32(ds.Tables[0].Rows[i]["length"].ToString());
 					column.scale=Convert.ToInt32(ds.Tables[0].Rows[i]["scale"].ToString());
-					column.canBeNull=isBool(ds.Tables[0].Rows[i]["scale"].ToString());
+					column.canBeNull=isBool(ds.Tables[0].Rows[i]["canBeNull"].ToString())?bool.Parse(ds.Tables[0].Rows[i]["canBeNull"].ToString()):false;
 					column.isFilterKey=isBool(ds.Tables[0].Rows[i]["isFilterKey"].ToString())?bool.Parse(ds.Tables[0].Rows[i]["isFilterKey"].ToString()):false;
 					column.samplingString=ds.Tables[0].Rows[i]["samplingString"].ToString();
 					column.securityLevel=Convert.ToInt32(ds.Tables[0].Rows[i]["securityLevel"].ToString());
 					column.accessControl=isBool(ds.Tables[0].Rows[i]["accessControl"].ToString())?bool.Parse(ds.Tables[0].Rows[i]["accessControl"].ToString()):false;
-					column.settled=isBool(ds.Tables[0].Rows[i]["settled"].ToString());
+					column.settled=isBool(ds.Tables[0].Rows[i]["settled"].ToString())?bool.Parse(ds.Tables[0].Rows[i]["settled"].ToString()):false;
 					column.status=isBool(ds.Tables[0].Rows[i]["status"].ToString());
 					column.isKey=isBool(ds.Tables[0].Rows[i]["isKey"].ToString())?bool.Parse(ds.Tables[0].Rows[i]["isKey"].ToString()):false;
 					column.editable=isBool(ds.Tables[0].Rows[i]["editable"].ToString())?bool.Parse(ds.Tables[0].Rows[i]["editable"].ToString()):false;

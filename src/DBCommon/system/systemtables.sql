@@ -18,6 +18,7 @@ create table systemcolumns (
     datatype char(1),
     length int,
     scale int,
+    canBeNull boolean,
     isFilterKey boolean,
     samplingString varchar(100),
     securityLevel int,
