@@ -42,6 +42,10 @@ public class U8DRPTests
 
         DBAccess.ExecSqlScript(con, "create table log (x int)\nGO\ninsert into log values (1)\ngo\ninsert into log values (2)\n");
         Assert.Equal(2, Count(con, "log"));
+
+        Assert.Equal(1, DBAccess.ExecuteNonQuery(con, null, "insert into item values (3, 'y')"));
+        Assert.Equal(ConnectionState.Closed, con.State);
+        Assert.Equal(3, Count(con, "item"));
     }
 
     [Fact]

@@ -192,17 +192,20 @@ namespace U8DRP.Data.DBCommon
         public static int ExecuteNonQuery(SqlConnection sqlCon,SqlTransaction sqltran, string sql)
         {
             int excuted = -1;
+            SqlTransaction localTran = null;
             try
             {
                 //建立连接
                 if (sqlCon.State == ConnectionState.Closed)
                     sqlCon.Open();
                 if(sqltran==null)
-                    sqltran=sqlCon.BeginTransaction();
+                    localTran=sqlCon.BeginTransaction();
 
-                SqlCommand cmd = new SqlCommand(sql, sqlCon,sqltran);
+                SqlCommand cmd = new SqlCommand(sql, sqlCon,sqltran ?? localTran);
                 cmd.CommandTimeout = 3600;
                 excuted = cmd.ExecuteNonQuery();
+                if (localTran != null)
+                    localTran.Commit();
 
 
                 return excuted;
