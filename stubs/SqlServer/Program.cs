@@ -321,7 +321,8 @@ class Session
         return connection;
     }
 
-    // sysobjects and syscomments for the database's own views, functions, procedures and triggers.
+    // sysobjects and syscomments for the database's own views, functions, procedures and triggers;
+    // syscomments holds each text in 4000-character pieces numbered by colid.
     const string Catalogue = @"
 create temp view sysobjects as
 select c.oid::int as id, c.relname::text as name, 'V'::text as xtype, 'V'::text as type
@@ -335,10 +336,12 @@ select p.oid::int, p.proname::text, case p.prokind when 'p' then 'P' else 'FN' e
 union all
 select g.oid::int, g.tgname::text, 'TR', 'TR' from pg_trigger g where not g.tgisinternal;
 create temp view syscomments as
-select id, case xtype when 'V' then 'CREATE VIEW ' || name || E' AS\n' || pg_get_viewdef(id::oid)
-                      when 'TR' then pg_get_triggerdef(id::oid)
-                      else pg_get_functiondef(id::oid) end as text
-  from sysobjects;";
+select o.id, g.colid::smallint as colid, substr(o.text, g.colid * 4000 - 3999, 4000) as text
+  from (select id, case xtype when 'V' then 'CREATE VIEW ' || name || E' AS\n' || pg_get_viewdef(id::oid)
+                              when 'TR' then pg_get_triggerdef(id::oid)
+                              else pg_get_functiondef(id::oid) end as text
+          from sysobjects) o,
+       generate_series(1, greatest(1, (length(o.text) + 3999) / 4000)) as g(colid);";
 
     static readonly Regex ClientSettings = new Regex(@"\bSET\s+(FMTONLY|NO_BROWSETABLE)\s+(ON|OFF)\s*;?", RegexOptions.IgnoreCase);
 

@@ -91,7 +91,7 @@ namespace U8DRP.Data.DBCommon.CreateSql
         private string GetSql(string viewName)
         {
             string sql = "";
-            string strCmd = "select text from sysobjects O join syscomments C on O.id=c.id where xtype='V' and name='" + viewName.Replace("'", "''") + "'";
+            string strCmd = "select text from sysobjects O join syscomments C on O.id=c.id where xtype='V' and name='" + viewName.Replace("'", "''") + "' order by c.colid";
             DataTable dt = DBAccess.GetTable(ConInfo.Con, strCmd);
             if (dt == null || dt.Rows.Count == 0)
                 return sql;
@@ -176,7 +176,7 @@ namespace U8DRP.Data.DBCommon.CreateSql
         private string GetSql(string functionName)
         {
             string sql = "";
-            string strCmd = "select text from sysobjects O join syscomments C on O.id=c.id where type in (N'FN', N'IF', N'TF', N'FS', N'FT') and name='" + functionName.Replace("'", "''") + "'";
+            string strCmd = "select text from sysobjects O join syscomments C on O.id=c.id where type in (N'FN', N'IF', N'TF', N'FS', N'FT') and name='" + functionName.Replace("'", "''") + "' order by c.colid";
             DataTable dt = DBAccess.GetTable(ConInfo.Con, strCmd);
             if (dt == null || dt.Rows.Count == 0)
                 return sql;
@@ -251,7 +251,7 @@ namespace U8DRP.Data.DBCommon.CreateSql
         private string GetSql(string procedureName)
         {
             string sql = "";
-            string strCmd = "select text from sysobjects O join syscomments C on O.id=c.id where xtype='P' and name='" + procedureName.Replace("'", "''") + "'";
+            string strCmd = "select text from sysobjects O join syscomments C on O.id=c.id where xtype='P' and name='" + procedureName.Replace("'", "''") + "' order by c.colid";
             DataTable dt = DBAccess.GetTable(ConInfo.Con, strCmd);
             if (dt == null || dt.Rows.Count == 0)
                 return sql;
@@ -324,7 +324,7 @@ namespace U8DRP.Data.DBCommon.CreateSql
         private string GetSql(string TriggerName)
         {
             string sql = "";
-            string strCmd = "select text from sysobjects O join syscomments C on O.id=c.id where xtype='TR' and name='" + TriggerName.Replace("'", "''") + "'";
+            string strCmd = "select text from sysobjects O join syscomments C on O.id=c.id where xtype='TR' and name='" + TriggerName.Replace("'", "''") + "' order by c.colid";
             DataTable dt = DBAccess.GetTable(ConInfo.Con, strCmd);
             if (dt == null || dt.Rows.Count == 0)
                 return sql;
