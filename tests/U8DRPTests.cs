@@ -55,8 +55,11 @@ public class U8DRPTests
         string file = Path.GetTempFileName();
         File.WriteAllText(file, "create table t (x int)\ngo\ninsert into t values (1)\ngo\nselect 'version too old'\ngo\ninsert into t values (2)\n");
         var script = new DBSqlScript { Sci = Item("backend_script") };
-        var e = Assert.Throws<ApplicationException>(() => script.ExecScript(file));
-        Assert.Equal("version too old", e.Message);
+        using (new FileStream(file, FileMode.Open, FileAccess.Write, FileShare.Read))
+        {
+            var e = Assert.Throws<ApplicationException>(() => script.ExecScript(file));
+            Assert.Equal("version too old", e.Message);
+        }
         Assert.Equal(1, Count(script.Con, "t"));
     }
 

@@ -20,7 +20,7 @@ namespace U8DRP.Data.DBCommon
             StreamReader reader = null;
             try
             {
-                fs = new FileStream(FileName, FileMode.Open);
+                fs = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 reader = new StreamReader(fs, System.Text.Encoding.Default);
                 reader.BaseStream.Seek(0, SeekOrigin.Begin);
                 result = reader.ReadToEnd();
